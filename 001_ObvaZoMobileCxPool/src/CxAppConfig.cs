@@ -146,7 +146,7 @@ namespace ObvaZo.Mobile.CxPool
 				CxAppConfig.m_strAppTitle = ((AssemblyTitleAttribute)attributes[0]).Title;
 			}
 
-			CxAppConfig.m_strAppPath = Path.GetDirectoryName(exe.GetName().CodeBase); // CodeBase Location
+			CxAppConfig.m_strAppPath = Path.GetDirectoryName(exe.Location);
 
 			// read config files
 			String appConfigFile = Path.Combine(AppPath, exe.ManifestModule.Name + ".config");

@@ -689,6 +689,7 @@ namespace ObvaZo.Mobile.CxPool
 				[DllImport("CoreDll.DLL", SetLastError=true)]
 				private extern static int CreateProcess(string imageName, string cmdLine, IntPtr lpProcessAttributes, IntPtr lpThreadAttributes, int boolInheritHandles, int dwCreationFlags,
 					IntPtr lpEnvironment, IntPtr lpszCurrentDir, byte[] si, ProcessInfo pi);
+				[StructLayout(LayoutKind.Sequential)]
 				private class ProcessInfo 
 				{
 					public IntPtr hProcess;

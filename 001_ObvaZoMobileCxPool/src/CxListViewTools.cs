@@ -219,7 +219,7 @@ namespace ObvaZo.Mobile.CxPool
 				pOrderInfo = Marshal.AllocHGlobal(columnOrder.Length * 4);
 				for (int j = 0; j < columnOrder.Length; j++)
 				{
-					Marshal.WriteInt32((IntPtr)((int)pOrderInfo + (j * 4)), columnOrder[j]);
+					Marshal.WriteInt32((IntPtr)((long)pOrderInfo + (j * 4)), columnOrder[j]);
 				}
 				Message msg = new Message();
 				msg.HWnd = lv.Handle;
@@ -253,7 +253,7 @@ namespace ObvaZo.Mobile.CxPool
 				MessageWindow.SendMessage(ref msg);
 				for (int i = 0; i < lv.Columns.Count; i++)
 				{
-					columnOrder[i] = Marshal.ReadInt32((IntPtr)((int)pOrderInfo + (i * 4)));
+					columnOrder[i] = Marshal.ReadInt32((IntPtr)((long)pOrderInfo + (i * 4)));
 				}
 			}
 			finally

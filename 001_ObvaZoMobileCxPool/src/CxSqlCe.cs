@@ -39,6 +39,11 @@ namespace ObvaZo.Mobile.CxPool
         private SqlCeDataReader m_curReader = null;
 
         /// <summary>
+        /// Connection des aktuellen Datareaders, bis CloseReader offen
+        /// </summary>
+        private SqlCeConnection m_curConn = null;
+
+        /// <summary>
         /// Statischer Konstruktor, setzt den Datenbankpfad, bei Bedarf richtig und legt bei Bedarf die Datenbank an.
         /// </summary>
         static CxSqlCe()
@@ -803,7 +808,7 @@ namespace ObvaZo.Mobile.CxPool
         {
             // Any reader from an earlier call is closed before a new one replaces it.
             this.CloseReader();
-            using (SqlCeConnection conn = CxSqlCe.GetOpenSqlCeConnection())
+            SqlCeConnection conn = m_curConn = CxSqlCe.GetOpenSqlCeConnection();
             {
                 using (SqlCeCommand cmd = new SqlCeCommand(select, conn))
                 {
@@ -833,6 +838,11 @@ namespace ObvaZo.Mobile.CxPool
             if (m_curReader != null && !m_curReader.IsClosed)
             {
                 m_curReader.Close();
+            }
+            if (m_curConn != null)
+            {
+                m_curConn.Close();
+                m_curConn = null;
             }
         }
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Resources;
 using System.Text;
 using System.Windows.Forms;
-using CxCommon;
 
 using System.Security.Cryptography;
 
@@ -40,7 +39,7 @@ namespace ObvaZo.Mobile.CxPool
 		private void LogonForm_Load(object sender, System.EventArgs e)
 		{
 			// disable the auto suggestion.
-			InputContext.SetAutoSuggestion(this.textPassword.Handle, false);
+			CxCommon.InputContext.SetAutoSuggestion(this.textPassword.Handle, false);
 
 			labelHint.Text = string.Format("Um diese Funktion ausführen zu können müssen Sie sich an {0} anmelden.", CxAppConfig.AppTitle);
 
@@ -83,7 +82,7 @@ namespace ObvaZo.Mobile.CxPool
 					string sqlQuery = string.Format(@"SELECT strUserID, strNameHint, strUserID2, strPassword, strPassword2 
 													FROM CxSecUser 
 													WHERE strUserID = N'{0}' OR strNameHint =N'{0}' OR (strUserID2 = N'{0}' AND strUserID2 <> N'')",
-													CxCommon.CxCommon.PSQL(inputUser, 254));
+													CxCommon.PSQL(inputUser, 254));
 					using (System.Data.SqlServerCe.SqlCeCommand cmd = new System.Data.SqlServerCe.SqlCeCommand(sqlQuery, conn))
 					{
 						System.Data.SqlServerCe.SqlCeDataReader reader = cmd.ExecuteReader();
@@ -120,14 +119,14 @@ namespace ObvaZo.Mobile.CxPool
 							}
 							else	// login is faild.
 							{
-                                CxCommon.CxCommon.ShowExclamation(Properties.Resources.LogonFaild);
+                                CxCommon.ShowExclamation(Properties.Resources.LogonFaild);
 								textPassword.Focus();
 								textPassword.SelectAll();
 							}
 						}
 						else	// user is not exist in table
 						{
-                            CxCommon.CxCommon.ShowExclamation(Properties.Resources.UserMissing);
+                            CxCommon.ShowExclamation(Properties.Resources.UserMissing);
 							textUser.Focus();
 							textUser.SelectAll();
 						}
@@ -138,7 +137,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch (Exception ex)
 			{
-				CxCommon.CxCommon.HandleError(this, ex);	
+				CxCommon.HandleError(this, ex);	
 			}
 		}
 
@@ -330,7 +329,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch(Exception e)
 			{
-				CxCommon.CxCommon.HandleError("CxCrypt.GetMD5Hash", e);
+				CxCommon.HandleError("CxCrypt.GetMD5Hash", e);
 				return String.Empty;
 			}
 		}
@@ -361,7 +360,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch(Exception e)
 			{
-				CxCommon.CxCommon.HandleError("CxCrypt.VerifyMD5Hash", e);
+				CxCommon.HandleError("CxCrypt.VerifyMD5Hash", e);
 				return false;
 			}
 		}
@@ -384,7 +383,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch(Exception e)
 			{
-				CxCommon.CxCommon.HandleError("CxCrypt.Encrypt", e);
+				CxCommon.HandleError("CxCrypt.Encrypt", e);
 				return (new byte[0]);
 			}
 		}
@@ -402,7 +401,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch(Exception e)
 			{
-				CxCommon.CxCommon.HandleError("CxCrypt.Encrypt", e);
+				CxCommon.HandleError("CxCrypt.Encrypt", e);
 				return String.Empty;
 			}
 		}
@@ -418,7 +417,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch(Exception e)
 			{
-				CxCommon.CxCommon.HandleError("CxCrypt.Encrypt", e);
+				CxCommon.HandleError("CxCrypt.Encrypt", e);
 				return (new byte[0]);
 			}
 		}
@@ -449,7 +448,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch(Exception e)
 			{
-				CxCommon.CxCommon.HandleError("CxCrypt.Encrypt", e);
+				CxCommon.HandleError("CxCrypt.Encrypt", e);
 			}
 		}
 
@@ -470,7 +469,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch(Exception e)
 			{
-				CxCommon.CxCommon.HandleError("CxCrypt.Decrypt", e);
+				CxCommon.HandleError("CxCrypt.Decrypt", e);
 				return (new byte[0]);
 			}
 		}
@@ -488,7 +487,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch(Exception e)
 			{
-				CxCommon.CxCommon.HandleError("CxCrypt.Decrypt", e);
+				CxCommon.HandleError("CxCrypt.Decrypt", e);
 				return String.Empty;
 			}
 		}
@@ -504,7 +503,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch(Exception e)
 			{
-				CxCommon.CxCommon.HandleError("CxCrypt.Decrypt", e);
+				CxCommon.HandleError("CxCrypt.Decrypt", e);
 				return (new byte[0]);
 			}
 		}
@@ -535,7 +534,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch(Exception e)
 			{
-				CxCommon.CxCommon.HandleError("CxCrypt.Decrypt", e);
+				CxCommon.HandleError("CxCrypt.Decrypt", e);
 			}
 		}
 
@@ -734,7 +733,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch (Exception exp)
 			{
- 				CxCommon.CxCommon.HandleError("StartMenu::HideAll", exp);
+ 				CxCommon.HandleError("StartMenu::HideAll", exp);
 			}
 		}
 
@@ -816,7 +815,7 @@ namespace ObvaZo.Mobile.CxPool
 			}
 			catch (Exception exp)
 			{
-				CxCommon.CxCommon.HandleError("StartMenu::ShowAll", exp);
+				CxCommon.HandleError("StartMenu::ShowAll", exp);
 			}
 		}
 
