@@ -144,12 +144,12 @@ namespace System.Data.SqlServerCe
 		internal void EnsureInformationSchema()
 		{
 			const string userTables = "main.sqlite_master m WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite\\_%' ESCAPE '\\' AND m.name NOT LIKE '\\_\\_sys%' ESCAPE '\\'";
-			Execute("CREATE TEMP VIEW IF NOT EXISTS cx_is_TABLES AS SELECT m.name AS TABLE_NAME, 'TABLE' AS TABLE_TYPE FROM " + userTables);
-			Execute("CREATE TEMP VIEW IF NOT EXISTS cx_is_COLUMNS AS SELECT m.name AS TABLE_NAME, c.name AS COLUMN_NAME, "
+			Execute("CREATE TEMP VIEW IF NOT EXISTS cx_is_TABLES AS SELECT m.name COLLATE NOCASE AS TABLE_NAME, 'TABLE' AS TABLE_TYPE FROM " + userTables);
+			Execute("CREATE TEMP VIEW IF NOT EXISTS cx_is_COLUMNS AS SELECT m.name COLLATE NOCASE AS TABLE_NAME, c.name COLLATE NOCASE AS COLUMN_NAME, "
 				+ "CASE WHEN instr(c.type, '(') > 0 THEN lower(trim(substr(c.type, 1, instr(c.type, '(') - 1))) WHEN upper(c.type) = 'INTEGER' THEN 'int' ELSE lower(c.type) END AS DATA_TYPE, "
 				+ "CASE WHEN c.\"notnull\" OR c.pk > 0 THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, c.cid + 1 AS ORDINAL_POSITION "
 				+ "FROM main.sqlite_master m JOIN pragma_table_info(m.name) c WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite\\_%' ESCAPE '\\' AND m.name NOT LIKE '\\_\\_sys%' ESCAPE '\\'");
-			Execute("CREATE TEMP VIEW IF NOT EXISTS cx_is_INDEXES AS SELECT m.name AS TABLE_NAME, c.name AS COLUMN_NAME, 1 AS PRIMARY_KEY "
+			Execute("CREATE TEMP VIEW IF NOT EXISTS cx_is_INDEXES AS SELECT m.name COLLATE NOCASE AS TABLE_NAME, c.name COLLATE NOCASE AS COLUMN_NAME, 1 AS PRIMARY_KEY "
 				+ "FROM main.sqlite_master m JOIN pragma_table_info(m.name) c WHERE m.type = 'table' AND c.pk > 0");
 			Execute("CREATE TEMP VIEW IF NOT EXISTS cx_is_PROVIDER_TYPES(TYPE_NAME, DATA_TYPE) AS VALUES "
 				+ "('smallint', 2), ('int', 3), ('real', 4), ('float', 5), ('money', 6), ('bit', 11), ('tinyint', 17), ('bigint', 20), "
@@ -442,9 +442,8 @@ namespace System.Data.SqlServerCe
 				Run("ALTER TABLE " + t + " ADD COLUMN __sysChangeTxBsn bigint");
 				Run("ALTER TABLE " + t + " ADD COLUMN __sysInsertTxBsn bigint");
 			}
-			// rows already there take the current number
-			if (Convert.ToInt64(connection.Scalar("SELECT COUNT(*) FROM " + t)) > 0)
-				Run(next + "UPDATE " + t + " SET __sysChangeTxBsn = " + csn + ", __sysInsertTxBsn = " + csn);
+			// enabling is a committed change; rows already there take its number
+			Run(next + "UPDATE " + t + " SET __sysChangeTxBsn = " + csn + ", __sysInsertTxBsn = " + csn);
 			if ((options & TrackingOptions.Insert) != 0)
 				Run("CREATE TRIGGER " + Quote("__sysIns_" + tableName) + " AFTER INSERT ON " + t + " BEGIN " + next
 					+ "UPDATE " + t + " SET __sysChangeTxBsn = " + csn + ", __sysInsertTxBsn = " + csn + " WHERE rowid = NEW.rowid; END");
