@@ -91,7 +91,7 @@ namespace ObvaZo.Mobile.CxSync
     private void OnInstall(object sender, EventArgs e)
     {
       // The installer helper installs every .cab of the download folder.
-      CxCommon.LaunchAppAsync(CxAppConfig.AppPath + "\\" + Globals.CABINSTALLER, Helper.GetCabDestinationDir());
+      CxCommon.LaunchAppAsync(CxAppConfig.AppPath + "\\" + Globals.CABINSTALLER, "\"" + Helper.GetCabDestinationDir() + "\"");
       this.backgroundJob.downloadedCabNames.Clear();
       this.buttonInstall.Enabled = false;
       this.notifyIcon.Visible = false;

@@ -19,10 +19,14 @@ namespace ObvaZo.Mobile.CxCabInstaller
 			}
 			foreach (string cab in Directory.GetFiles(args[0], "*.cab"))
 			{
-				string key = @"HKEY_CURRENT_USER\Software\ObvaZo.Mobile.CxCabInstaller\Installed\" + Path.GetFileNameWithoutExtension(cab);
-				Registry.SetValue(key, "CabPath", cab);
-				Registry.SetValue(key, "InstallDate", DateTime.Now.ToString());
-				Registry.SetValue(key, "Logged", 0);
+				using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\ObvaZo.Mobile.CxCabInstaller\Installed\" + Path.GetFileNameWithoutExtension(cab)))
+				{
+					key.SetValue("CabPath", cab);
+					key.SetValue("InstallDate", DateTime.Now.ToString());
+					key.SetValue("Logged", 0);
+					// written before the .cab goes, so that a sync that finds no .cab finds the record
+					key.Flush();
+				}
 				File.Delete(cab);
 				Console.WriteLine("installed: " + cab);
 			}

@@ -78,14 +78,14 @@ namespace System.Data.SqlServerCe
 		/// <summary>The database file as the connection string names it (a device path).</summary>
 		public string Database { get { return database; } }
 
-		/// <summary>The device path's backslashes are this host's slashes.</summary>
+		/// <summary>The device path's backslashes are this host's slashes. The WAL journal lets readers and writers work at once.</summary>
 		internal string HostPath { get { return database.Replace('\\', '/'); } }
 
 		public void Open()
 		{
 			if (!File.Exists(HostPath))
 				throw new SqlCeException(string.Format("The database file cannot be found. Check the path to the database. [ Data Source = {0} ]", database), 25046);
-			Inner = new SqliteConnection("Data Source=" + HostPath);
+			Inner = new SqliteConnection("Data Source=" + HostPath + ";Journal Mode=WAL");
 			try
 			{
 				Inner.Open();
@@ -330,20 +330,13 @@ namespace System.Data.SqlServerCe
 			target = new SqlCeConnection(connectionString);
 		}
 
-		/// <summary>Creates the file; fails when it exists. The WAL journal lets readers and writers work at once.</summary>
+		/// <summary>Creates the file; fails when it exists.</summary>
 		public void CreateDatabase()
 		{
 			if (File.Exists(target.HostPath))
 				throw new SqlCeException(string.Format("The database file already exists. [ Data Source = {0} ]", target.Database), 25114);
-			using (SqliteConnection conn = new SqliteConnection("Data Source=" + target.HostPath))
-			{
+			using (SqliteConnection conn = new SqliteConnection("Data Source=" + target.HostPath + ";Journal Mode=WAL"))
 				conn.Open();
-				using (SqliteCommand cmd = conn.CreateCommand())
-				{
-					cmd.CommandText = "PRAGMA journal_mode = WAL";
-					cmd.ExecuteNonQuery();
-				}
-			}
 		}
 
 		public bool Verify(VerifyOption option)

@@ -16,20 +16,23 @@ using Xunit;
 namespace CxTests
 {
 	/// <summary>
-	/// One HOME (registry, device folders, database) for the test run, set before the library's
-	/// first use; CxAppConfig.Init reads CxTests.dll.config as a program reads its own.
+	/// The test run's HOME (test.runsettings) holds its registry, device folders and databases and is
+	/// emptied before the library's first use; CxAppConfig.Init reads CxTests.dll.config as a program
+	/// reads its own.
 	/// </summary>
 	public static class Env
 	{
-		public static readonly string Home = Path.Combine(Path.GetTempPath(), "cxtests-" + Guid.NewGuid().ToString("N"));
+		public static readonly string Home = Environment.GetEnvironmentVariable("HOME");
 		public static readonly string BinDir = Path.GetDirectoryName(typeof(Env).Assembly.Location);
 		static bool ready;
 
 		public static void Init()
 		{
 			if (ready) return;
+			Assert.Equal("cxtests-home", Path.GetFileName(Home));
 			Directory.CreateDirectory(Home);
-			Environment.SetEnvironmentVariable("HOME", Home);
+			foreach (string dir in Directory.GetDirectories(Home))
+				Directory.Delete(dir, true);
 			Assert.True(CxAppConfig.Init());
 			ready = true;
 		}
@@ -134,7 +137,7 @@ namespace CxTests
 					lock (Texts) Texts.Add(msg);
 					DialogResult answer = Answer(msg);
 					Button[] buttons = (Button[])form.GetType().GetField("buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-					Button button = buttons.FirstOrDefault(b => b != null && b.DialogResult == answer) ?? buttons.First(b => b != null);
+					Button button = buttons.FirstOrDefault(b => b != null && b.Text.Replace("&", "") == answer.ToString()) ?? buttons.First(b => b != null);
 					form.BeginInvoke(new MethodInvoker(button.PerformClick));
 				}
 				else if (form is ErrorForm && form.Controls.Find("textError", true)[0].Text != string.Empty)
