@@ -39,7 +39,7 @@ namespace ObvaZo.Mobile.CxPool
         private SqlCeDataReader m_curReader = null;
 
         /// <summary>
-        /// Connection des aktuellen Datareaders, bis CloseReader offen
+        /// Connection of the current reader, open until CloseReader
         /// </summary>
         private SqlCeConnection m_curConn = null;
 
