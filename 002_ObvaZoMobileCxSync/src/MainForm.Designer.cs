@@ -206,12 +206,14 @@ namespace ObvaZo.Mobile.CxSync
       // buttonStop
       // 
       resources.ApplyResources(this.buttonStop, "buttonStop");
+      this.buttonStop.Enabled = false;
       this.buttonStop.Name = "buttonStop";
       this.buttonStop.Click += new System.EventHandler(this.OnStop);
       // 
       // buttonInstall
       // 
       resources.ApplyResources(this.buttonInstall, "buttonInstall");
+      this.buttonInstall.Enabled = false;
       this.buttonInstall.Name = "buttonInstall";
       this.buttonInstall.Click += new System.EventHandler(this.OnInstall);
       // 

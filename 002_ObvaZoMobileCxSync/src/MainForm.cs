@@ -209,7 +209,11 @@ namespace ObvaZo.Mobile.CxSync
       this.textLastImport.Text = FormatDate(lastImportDate);
       this.textLastExport.Text = FormatDate(lastExportDate);
 
-      if (minutesTillNextSync < 0)
+      if (checkConnectionTime <= 0)
+      {
+        // the start and the end of a sync carry no time to the next sync: the label stays
+      }
+      else if (minutesTillNextSync < 0)
       {
         this.labelNextSync1.Text = Resources.labelNextSync1 + " " + Resources.textNextSyncInaktiv;
       }

@@ -79,25 +79,31 @@ namespace CxTests
 			using (MainForm form = new MainForm())
 			{
 				DateTime last = new DateTime(2026, 1, 2, 3, 4, 0);
-				form.RefreshStatusTab(BackgroundJob.ESyncStatus.Ready, false, 10, 5, last, last, DateTime.MinValue);
-				Assert.Equal(Resources.textConnectionReady + " " + last.ToString("g"), Text(form, "textConnection"));
-				Assert.Equal(last.ToString("g"), Text(form, "textLastImport"));
-				Assert.Equal("-", Text(form, "textLastExport"));
-				Assert.Equal("Next sync in 04:50", Text(form, "labelNextSync1"));
-
+				Assert.False(form.Controls.Find("buttonStop", true)[0].Enabled);
+				Assert.False(form.Controls.Find("buttonInstall", true)[0].Enabled);
+				// the background loop's refresh with the interval off, then the start and the end of a sync
 				form.RefreshStatusTab(BackgroundJob.ESyncStatus.NoConnection, false, 10, -1, last, last, last);
 				Assert.Equal(Resources.textConnectionNone, Text(form, "textConnection"));
 				Assert.Equal("Next sync in inactive", Text(form, "labelNextSync1"));
-				form.RefreshStatusTab(BackgroundJob.ESyncStatus.Pending, false, 0, 120, last, last, last);
+				form.RefreshStatusTab(BackgroundJob.ESyncStatus.Pending, false, 0, 0, last, last, last);
 				Assert.Equal(Resources.textConnectionPending, Text(form, "textConnection"));
-				Assert.Equal("Next sync in 02:00", Text(form, "labelNextSync1"));
+				Assert.Equal("Next sync in inactive", Text(form, "labelNextSync1"));
 				Assert.True(form.Controls.Find("buttonStop", true)[0].Enabled);
+				form.RefreshStatusTab(BackgroundJob.ESyncStatus.Ready, false, -1, 0, last, last, DateTime.MinValue);
+				Assert.Equal(Resources.textConnectionReady + " " + last.ToString("g"), Text(form, "textConnection"));
+				Assert.Equal(last.ToString("g"), Text(form, "textLastImport"));
+				Assert.Equal("-", Text(form, "textLastExport"));
+				Assert.Equal("Next sync in inactive", Text(form, "labelNextSync1"));
+				Assert.False(form.Controls.Find("buttonStop", true)[0].Enabled);
+				// the loop's refresh with the interval on: 5 minutes with 10 s gone, 1 minute with 30 s gone
+				form.RefreshStatusTab(BackgroundJob.ESyncStatus.Ready, false, 10, 5, last, last, last);
+				Assert.Equal("Next sync in 04:50", Text(form, "labelNextSync1"));
 				form.RefreshStatusTab(BackgroundJob.ESyncStatus.InstallPending, false, 30, 1, last, last, last);
 				Assert.Equal(Resources.textConnectionInstallPending, Text(form, "textConnection"));
 				Assert.Equal("Next sync in 30", Text(form, "labelNextSync1"));
-				form.RefreshStatusTab(BackgroundJob.ESyncStatus.Failed, false, 0, 0, last, last, last);
+				form.RefreshStatusTab(BackgroundJob.ESyncStatus.Failed, false, -1, 0, last, last, last);
 				Assert.Equal(Resources.textConnectionFailed, Text(form, "textConnection"));
-				Assert.False(form.Controls.Find("buttonStop", true)[0].Enabled);
+				Assert.Equal("Next sync in 30", Text(form, "labelNextSync1"));
 			}
 		}
 
