@@ -427,7 +427,7 @@ namespace ObvaZo.Mobile.CxPool
 			try
 			{
 				FileStream fin = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-				FileStream fout = new FileStream(fileOut, FileMode.OpenOrCreate, FileAccess.Write);
+				FileStream fout = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
 				byte[] Key = new byte[32];
 				byte[] IV = new byte[16];
 				PasswordDerivedKey(ref Key, ref IV);
@@ -513,7 +513,7 @@ namespace ObvaZo.Mobile.CxPool
 			try
 			{
 				FileStream fin = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-				FileStream fout = new FileStream(fileOut, FileMode.OpenOrCreate, FileAccess.Write);
+				FileStream fout = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
 				byte[] Key = new byte[32];
 				byte[] IV = new byte[16];
 				PasswordDerivedKey(ref Key, ref IV);

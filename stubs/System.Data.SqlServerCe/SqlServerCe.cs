@@ -13,9 +13,9 @@ using Mono.Data.Sqlite;
 namespace System.Data.SqlServerCe
 {
 	public enum TrackingOptions { None = 0, Insert = 1, Update = 2, Delete = 4, All = 7 }
-	public enum TrackingKeyType { None = 0, PrimaryKey = 1, Guid = 2, Max = 3 }
-	public enum VerifyOption { Default = 0, Enhanced = 1 }
-	public enum RepairOption { DeleteCorruptedRows = 0, RecoverCorruptedRows = 1, RecoverAllPossibleRows = 2, RecoverAllOrFail = 3 }
+	public enum TrackingKeyType { PrimaryKey = 1 }
+	public enum VerifyOption { Enhanced = 1 }
+	public enum RepairOption { RecoverCorruptedRows = 1 }
 
 	public class SqlCeError
 	{
@@ -160,14 +160,13 @@ namespace System.Data.SqlServerCe
 
 	public class SqlCeParameter
 	{
-		public SqlCeParameter() { }
 		public SqlCeParameter(string parameterName, object value)
 		{
 			ParameterName = parameterName;
 			Value = value;
 		}
-		public string ParameterName { get; set; }
-		public object Value { get; set; }
+		public string ParameterName { get; private set; }
+		public object Value { get; private set; }
 
 		/// <summary>Guids and dates are stored as text, as the engine's own functions write them.</summary>
 		internal object HostValue
@@ -193,14 +192,14 @@ namespace System.Data.SqlServerCe
 
 	public class SqlCeCommand : IDisposable
 	{
-		public SqlCeCommand() { Parameters = new SqlCeParameterCollection(); }
-		public SqlCeCommand(string commandText, SqlCeConnection connection) : this()
+		public SqlCeCommand(string commandText, SqlCeConnection connection)
 		{
 			CommandText = commandText;
 			Connection = connection;
+			Parameters = new SqlCeParameterCollection();
 		}
-		public string CommandText { get; set; }
-		public SqlCeConnection Connection { get; set; }
+		private string CommandText { get; set; }
+		private SqlCeConnection Connection { get; set; }
 		public SqlCeParameterCollection Parameters { get; private set; }
 
 		private SqliteCommand Prepare()
@@ -264,7 +263,6 @@ namespace System.Data.SqlServerCe
 		public bool IsClosed { get { return inner == null; } }
 		public int FieldCount { get { return inner.FieldCount; } }
 		public object this[string name] { get { return GetValue(GetOrdinal(name)); } }
-		public object this[int i] { get { return GetValue(i); } }
 
 		public bool Read()
 		{
@@ -273,7 +271,13 @@ namespace System.Data.SqlServerCe
 		}
 
 		public string GetName(int i) { return inner.GetName(i); }
-		public int GetOrdinal(string name) { return inner.GetOrdinal(name); }
+		public int GetOrdinal(string name)
+		{
+			int i = inner.GetOrdinal(name);
+			if (i < 0)
+				throw new IndexOutOfRangeException(name);
+			return i;
+		}
 		public bool IsDBNull(int i) { return inner.IsDBNull(i); }
 
 		/// <summary>
@@ -355,9 +359,80 @@ namespace System.Data.SqlServerCe
 			}
 		}
 
+		/// <summary>
+		/// RecoverCorruptedRows: a new file takes the same tables and the rows that can still be read
+		/// (indexes and triggers after them), then replaces the damaged file.
+		/// </summary>
 		public void Repair(string connectionString, RepairOption option)
 		{
-			Compact(connectionString);
+			string repaired = target.HostPath + ".repair";
+			File.Delete(repaired);
+			try
+			{
+				using (SqliteConnection conn = new SqliteConnection("Data Source=" + repaired))
+				{
+					conn.Open();
+					Run(conn, "ATTACH DATABASE '" + target.HostPath.Replace("'", "''") + "' AS damaged");
+					List<string[]> objects = new List<string[]>();
+					using (SqliteCommand cmd = conn.CreateCommand())
+					{
+						cmd.CommandText = "SELECT type, name, sql FROM damaged.sqlite_master WHERE sql IS NOT NULL AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\' ORDER BY type <> 'table'";
+						using (SqliteDataReader r = cmd.ExecuteReader())
+							while (r.Read())
+								objects.Add(new string[] { r.GetString(0), r.GetString(1), r.GetString(2) });
+					}
+					// no transaction: a damaged page that is read rolls it back
+					Run(conn, "PRAGMA synchronous = OFF");
+					foreach (string[] o in objects)
+					{
+						Run(conn, o[2]);
+						if (o[0] == "table")
+							CopyRows(conn, "[" + o[1].Replace("]", "]]") + "]");
+					}
+				}
+			}
+			catch (SqliteException ex)
+			{
+				throw SqlCeException.From(ex);
+			}
+			File.Delete(target.HostPath + "-wal");
+			File.Delete(target.HostPath + "-shm");
+			File.Delete(target.HostPath);
+			File.Move(repaired, target.HostPath);
+		}
+
+		/// <summary>Row by row, so that a damaged page loses only its own rows.</summary>
+		private static void CopyRows(SqliteConnection conn, string table)
+		{
+			List<long> rowids = new List<long>();
+			try
+			{
+				using (SqliteCommand cmd = conn.CreateCommand())
+				{
+					cmd.CommandText = "SELECT rowid FROM damaged." + table;
+					using (SqliteDataReader r = cmd.ExecuteReader())
+						while (r.Read())
+							rowids.Add(r.GetInt64(0));
+				}
+			}
+			catch (SqliteException)
+			{
+				// the rows behind a damaged page can't be reached
+			}
+			foreach (long rowid in rowids)
+			{
+				try { Run(conn, "INSERT INTO main." + table + " SELECT * FROM damaged." + table + " WHERE rowid = " + rowid); }
+				catch (SqliteException) { } // a row that can't be read is lost
+			}
+		}
+
+		private static void Run(SqliteConnection conn, string sql)
+		{
+			using (SqliteCommand cmd = conn.CreateCommand())
+			{
+				cmd.CommandText = sql;
+				cmd.ExecuteNonQuery();
+			}
 		}
 
 		/// <summary>Rebuilds the file in place.</summary>
@@ -379,7 +454,7 @@ namespace System.Data.SqlServerCe
 	/// __sysInsertTxBsn, deleted rows in __sysOcsDeletedRows, one commit sequence number for each
 	/// tracked change.
 	/// </summary>
-	public class SqlCeChangeTracking : IDisposable
+	public class SqlCeChangeTracking
 	{
 		private readonly SqlCeConnection connection;
 
@@ -464,8 +539,6 @@ namespace System.Data.SqlServerCe
 			Run("DELETE FROM __sysOcsDeletedRows WHERE __sysTName = " + Literal(tableName));
 			Run("DELETE FROM __sysTrackedObjects WHERE name = " + Literal(tableName));
 		}
-
-		public void Dispose() { }
 	}
 
 	/// <summary>Rewrites SQL Server Compact's dialect, outside string literals, into SQLite's.</summary>
@@ -572,18 +645,9 @@ namespace System.Data.SqlServerCe
 			object date = ConvertDateTimeFunction.ToDate(args[2]);
 			if (!(date is DateTime))
 				return date;
-			DateTime dt = (DateTime)date;
-			double n = Convert.ToDouble(args[1]);
-			switch (Convert.ToString(args[0]).ToLowerInvariant())
-			{
-				case "year": case "yy": case "yyyy": dt = dt.AddYears((int)n); break;
-				case "month": case "mm": case "m": dt = dt.AddMonths((int)n); break;
-				case "hour": case "hh": dt = dt.AddHours(n); break;
-				case "minute": case "mi": case "n": dt = dt.AddMinutes(n); break;
-				case "second": case "ss": case "s": dt = dt.AddSeconds(n); break;
-				default: dt = dt.AddDays(n); break;
-			}
-			return dt.ToString(SqlCeConnection.DateFormat, CultureInfo.InvariantCulture);
+			if (!string.Equals(Convert.ToString(args[0]), "day", StringComparison.OrdinalIgnoreCase))
+				throw new NotSupportedException("dateadd takes the unit day only");
+			return ((DateTime)date).AddDays(Convert.ToDouble(args[1])).ToString(SqlCeConnection.DateFormat, CultureInfo.InvariantCulture);
 		}
 	}
 

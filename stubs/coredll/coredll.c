@@ -70,6 +70,11 @@ int SHGetSpecialFolderPath(void *owner, char *path, int folder, int create)
 	}
 	if (!path || !home)
 		return 0;
+	/* the device's start menu always holds its Programs folder */
+	if (folder == 11) {
+		snprintf(path, 255, "%s/%s/Programs", home, name);
+		make_dirs(path);
+	}
 	snprintf(path, 255, "%s/%s", home, name);
 	make_dirs(path);
 	return 1;

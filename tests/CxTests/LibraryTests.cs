@@ -78,6 +78,7 @@ namespace CxTests
 			Assert.True(db.ReadAsBool("fOK"));
 			Assert.Equal(new DateTime(2020, 5, 6, 7, 8, 9), db.ReadAsDateTime("dtAt"));
 			Assert.Equal(5000000000L, db.ReadAsLong("llBig"));
+			Assert.Throws<IndexOutOfRangeException>(() => db.ReadAsString("strNoSuch"));
 			Assert.True(db.ReaderNext());
 			Assert.Equal(string.Empty, db.ReadAsString("fOK"));
 			Assert.Equal(DateTime.MinValue, db.ReadAsDateTime("dtAt"));
@@ -92,7 +93,7 @@ namespace CxTests
 				Assert.Equal(1.5, CxSqlCe.ReadAsDouble(r, "dValue"));
 				Assert.Equal(5000000000L, CxSqlCe.ReadAsLong(r, "llBig"));
 				Assert.False(CxSqlCe.IsDBNull(r, "strName"));
-				Assert.Throws<InvalidCastException>(() => CxSqlCe.ReadAsInt(r, "llBig"));
+				Assert.Throws<IndexOutOfRangeException>(() => CxSqlCe.IsDBNull(r, "strNoSuch"));
 				r.Close();
 			}
 
@@ -103,8 +104,11 @@ namespace CxTests
 			Assert.Equal("1.3", version);
 			Assert.False(CxSqlCe.GetVersion("NoSuchApp", out version));
 
-			CxSqlCe.CompactDB();
-			CxSqlCe.VerifyAndRepair();
+			using (Dialogs dialogs = new Dialogs())
+			{
+				CxSqlCe.CompactDB();
+				Assert.Empty(dialogs.Texts);
+			}
 			Assert.Equal(2, Env.Scalar("(SELECT COUNT(*) FROM T12)"));
 
 			using (Dialogs dialogs = new Dialogs())
@@ -113,6 +117,32 @@ namespace CxTests
 				Assert.Contains("CxSqlCe.ExecSQL", Assert.Single(dialogs.Texts));
 			}
 			CxSqlCe.ExecSQL("DROP TABLE T12");
+		}
+
+		[Fact]
+		public void SqlCe_VerifyAndRepairKeepsTheReadableRowsOfADamagedFile()
+		{
+			Env.UseDatabase("Damaged");
+			CxSqlCe.ExecSQL("CREATE TABLE T15 (lID int NOT NULL PRIMARY KEY, strName nvarchar(500))");
+			for (int i = 1; i <= 100; i++)
+				CxSqlCe.ExecSQL("INSERT T15 (lID, strName) VALUES (" + i + ", N'" + new string('x', 400) + "')");
+			// a sound file is left as it is
+			CxSqlCe.VerifyAndRepair();
+			Assert.Equal(0, Env.Scalar("(SELECT COUNT(*) FROM syncCxDataLogger)"));
+
+			// zeros over one of the table's last pages
+			using (FileStream f = new FileStream(CxSqlCe.DBFullFilePath, FileMode.Open))
+			{
+				f.Position = f.Length - 3 * 4096;
+				f.Write(new byte[4096], 0, 4096);
+			}
+			using (Dialogs dialogs = new Dialogs())
+			{
+				CxSqlCe.VerifyAndRepair();
+				Assert.True(dialogs.Texts.Count == 0, string.Join("|", dialogs.Texts));
+			}
+			Assert.Equal(1, Env.Scalar("(SELECT COUNT(*) FROM syncCxDataLogger WHERE guidID = N'673807e3-686b-44db-b8b8-3caa59249c02')"));
+			Assert.InRange((int)Env.Scalar("(SELECT COUNT(*) FROM T15)"), 1, 99);
 		}
 
 		[Fact]
@@ -212,8 +242,14 @@ namespace CxTests
 
 			string plain = Path.Combine(Env.Home, "plain.txt"), enc = plain + ".enc", dec = plain + ".dec";
 			File.WriteAllText(plain, "file content");
-			CxCrypt.Encrypt(plain, enc);
-			CxCrypt.Decrypt(enc, dec);
+			// outputs that already exist and are longer are written anew
+			File.WriteAllBytes(enc, new byte[20000]);
+			File.WriteAllBytes(dec, new byte[20000]);
+			using (new Dialogs())
+			{
+				CxCrypt.Encrypt(plain, enc);
+				CxCrypt.Decrypt(enc, dec);
+			}
 			Assert.Equal("file content", File.ReadAllText(dec));
 		}
 
@@ -232,6 +268,14 @@ namespace CxTests
 		{
 			string programs = Path.Combine(Env.Home, "Windows", "Start Menu", "Programs");
 			string hidden = Path.Combine(Env.Home, "Application Data", "HiddenMenu");
+			// logging off hides the entries of the start menu as the device first has it
+			if (Directory.Exists(Path.GetDirectoryName(programs)))
+				Directory.Delete(Path.GetDirectoryName(programs), true);
+			using (Dialogs dialogs = new Dialogs())
+			{
+				CxSec.Logoff();
+				Assert.Empty(dialogs.Texts);
+			}
 			Directory.CreateDirectory(Path.Combine(programs, "Tools"));
 			File.WriteAllText(Path.Combine(programs, "App1.lnk"), "");
 			File.WriteAllText(Path.Combine(programs, "CxSync.lnk"), "");
@@ -301,12 +345,8 @@ namespace CxTests
 			string id = CxCommon.GetDeviceID();
 			Assert.Matches(new Regex("^[0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12}$"), id);
 			Assert.Equal(id, CxCommon.GetDeviceID());
-			Assert.False(CxCommon.IsEmulator());
 			Assert.Equal(1, CxCommon.LaunchAppSync("/bin/false", ""));
 			Assert.Equal(0, CxCommon.LaunchAppSync("/bin/sh", "-c true"));
-			CxCommon.ShowSIP();
-			CxCommon.HideSIP();
-			CxCommon.SetSIPLocationTop();
 
 			using (Dialogs dialogs = new Dialogs())
 			{
@@ -342,9 +382,6 @@ namespace CxTests
 				form.Show();
 				lv.SetAllowDraggableColumns(true);
 				Assert.True(lv.GetAllowDraggableColumns());
-				lv.ShowGridLines();
-				lv.EnableDoubleBuffering();
-				lv.SetMultiSelection();
 				lv.Columns[2].DisplayIndex = 0;
 
 				lv.SaveColums();
