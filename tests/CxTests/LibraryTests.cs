@@ -139,7 +139,7 @@ namespace CxTests
 			using (Dialogs dialogs = new Dialogs())
 			{
 				CxSqlCe.VerifyAndRepair();
-				Assert.True(dialogs.Texts.Count == 0, string.Join("|", dialogs.Texts));
+				Assert.Empty(dialogs.Texts);
 			}
 			Assert.Equal(1, Env.Scalar("(SELECT COUNT(*) FROM syncCxDataLogger WHERE guidID = N'673807e3-686b-44db-b8b8-3caa59249c02')"));
 			Assert.InRange((int)Env.Scalar("(SELECT COUNT(*) FROM T15)"), 1, 99);
