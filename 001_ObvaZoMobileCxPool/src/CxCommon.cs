@@ -405,9 +405,11 @@ namespace ObvaZo.Mobile.CxPool
 			{
 				// ShowDialog blocks until the user closes the form, so logging below happens only
 				// afterwards.
-				ErrorForm ef = new ErrorForm();
-				ef.ErrorMessage = sb.ToString();
-				ef.ShowDialog();
+				using (ErrorForm ef = new ErrorForm())
+				{
+					ef.ErrorMessage = sb.ToString();
+					ef.ShowDialog();
+				}
 			}
 
 			// log the error
@@ -735,13 +737,14 @@ namespace ObvaZo.Mobile.CxPool
 			/// </summary>
 			/// <param name="path">String.</param>
 			/// <param name="parms">String.</param>
-			/// <returns>Returns the exitCode of the launched app.</returns>
+			/// <returns>Returns the exitCode of the launched app, or -1 when it cannot be started.</returns>
 			public static int LaunchAppSync(string path, string parms)
 			{
 				ProcessInfo pi = new ProcessInfo();
 				byte[] si = new byte[128];
 
-				CreateProcess(path, parms, IntPtr.Zero, IntPtr.Zero, 0, 0, IntPtr.Zero, IntPtr.Zero, si, pi);
+				if (0 == CreateProcess(path, parms, IntPtr.Zero, IntPtr.Zero, 0, 0, IntPtr.Zero, IntPtr.Zero, si, pi))
+					return -1;
 				// Wait for the launched app to exit. 
 				WaitForSingleObject(pi.hProcess, 0xFFFFFFFF);
 

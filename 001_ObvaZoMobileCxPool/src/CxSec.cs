@@ -103,14 +103,16 @@ namespace ObvaZo.Mobile.CxPool
 			string activeUser = ReadActiveUser();
 			try
 			{
-				LogonForm dlg = new LogonForm();
-				if (DialogResult.OK == dlg.ShowDialog())
+				using (LogonForm dlg = new LogonForm())
 				{
-					activeUser = dlg.UserID;
-					SaveAccessTime();
-					// Only a confirmed login updates the access time; on cancel the previously
-					// stored user is written back unchanged.
-					CxStartMenu.HideAll(); // login switches user; we have to hide menus left open, references would still point to the old user
+					if (DialogResult.OK == dlg.ShowDialog())
+					{
+						activeUser = dlg.UserID;
+						SaveAccessTime();
+						// Only a confirmed login updates the access time; on cancel the previously
+						// stored user is written back unchanged.
+						CxStartMenu.HideAll(); // login switches user; we have to hide menus left open, references would still point to the old user
+					}
 				}
 			}
 			catch (Exception ex)

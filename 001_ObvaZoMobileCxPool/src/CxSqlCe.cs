@@ -664,8 +664,8 @@ namespace ObvaZo.Mobile.CxPool
         {
             // Relative script names resolve against the application folder.
             string scriptPath = Path.Combine(CxAppConfig.AppPath, scriptName);
-            StreamReader sqlStreamReader = new StreamReader(scriptPath, true);
-            ExecScript(sqlStreamReader);
+            using (StreamReader sqlStreamReader = new StreamReader(scriptPath, true))
+                ExecScript(sqlStreamReader);
         }
 
         /// <summary>
@@ -674,8 +674,9 @@ namespace ObvaZo.Mobile.CxPool
         /// <param name="sqlStream"></param>
         public static void ExecScriptFromStream(Stream sqlStream)
         {
-            StreamReader sqlStreamReader = new StreamReader(sqlStream);
-            ExecScript(sqlStreamReader);
+            // Disposing the reader closes the stream too.
+            using (StreamReader sqlStreamReader = new StreamReader(sqlStream))
+                ExecScript(sqlStreamReader);
         }
 
         /// <summary>

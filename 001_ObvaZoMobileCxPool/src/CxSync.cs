@@ -158,7 +158,10 @@ namespace ObvaZo.Mobile.CxPool
                 using(var conn=CxSqlCe.GetOpenSqlCeConnection())
                 {
                     var ct = new SqlCeChangeTracking(conn);
-                    ct.DisableTracking(tableName);
+                    TrackingOptions currentTrackingOptions;
+                    // Import tables carry no change tracking, and disabling absent tracking throws.
+                    if(ct.GetTrackingOptions(tableName, out currentTrackingOptions))
+                        ct.DisableTracking(tableName);
 
                     //Remove row from Tracking tables
                     CxSqlCe.ExecSQL(string.Format("DELETE CxSyncImport WHERE (strTableName = N'{0}')", EscapeSql(tableName)));

@@ -512,25 +512,28 @@ namespace ObvaZo.Mobile.CxPool
 		{
 			try
 			{
-				FileStream fin = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-				FileStream fout = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
-				byte[] Key = new byte[32];
-				byte[] IV = new byte[16];
-				PasswordDerivedKey(ref Key, ref IV);
-				Rijndael alg = Rijndael.Create();
-				alg.Key = Key;
-				alg.IV = IV;
-				CryptoStream cs = new CryptoStream(fout, alg.CreateDecryptor(), CryptoStreamMode.Write);
-				int bufferLen = 4096;
-				byte[] buffer = new byte[bufferLen];
-				int bytesRead;
-				do
+				// the streams are closed also when the decryptor throws (wrong key, damaged input)
+				using (FileStream fin = new FileStream(fileIn, FileMode.Open, FileAccess.Read))
+				using (FileStream fout = new FileStream(fileOut, FileMode.Create, FileAccess.Write))
 				{
-					bytesRead = fin.Read(buffer, 0, bufferLen);
-					cs.Write(buffer, 0, bytesRead);
-				} while(bytesRead != 0);
-				cs.Close();
-				fin.Close();
+					byte[] Key = new byte[32];
+					byte[] IV = new byte[16];
+					PasswordDerivedKey(ref Key, ref IV);
+					Rijndael alg = Rijndael.Create();
+					alg.Key = Key;
+					alg.IV = IV;
+					CryptoStream cs = new CryptoStream(fout, alg.CreateDecryptor(), CryptoStreamMode.Write);
+					int bufferLen = 4096;
+					byte[] buffer = new byte[bufferLen];
+					int bytesRead;
+					do
+					{
+						bytesRead = fin.Read(buffer, 0, bufferLen);
+						cs.Write(buffer, 0, bytesRead);
+					} while(bytesRead != 0);
+					cs.Close();
+					fin.Close();
+				}
 			}
 			catch(Exception e)
 			{

@@ -528,6 +528,9 @@ namespace System.Data.SqlServerCe
 
 		public void DisableTracking(string tableName)
 		{
+			TrackingOptions options;
+			if (!GetTrackingOptions(tableName, out options))
+				throw new SqlCeException("Change tracking is not enabled on table " + tableName + ".", 25501);
 			string t = Quote(tableName);
 			foreach (string prefix in new string[] { "__sysIns_", "__sysUpd_", "__sysDel_" })
 				Run("DROP TRIGGER IF EXISTS " + Quote(prefix + tableName));

@@ -166,7 +166,12 @@ namespace CxTests
 			CxSync.ReinitializeImport();
 			Assert.Equal(0L, Env.Scalar("(SELECT llGatewayID FROM CxSyncImport WHERE strTableName = N'T13')"));
 
-			CxSync.RemoveTable("T13");
+			// an import table has no change tracking to remove
+			using (Dialogs dialogs = new Dialogs())
+			{
+				CxSync.RemoveTable("T13");
+				Assert.Empty(dialogs.Texts);
+			}
 			Assert.Equal(0, Env.Scalar("(SELECT COUNT(*) FROM CxSyncExport WHERE strTableName = N'T13')"));
 			Assert.Equal(0, Env.Scalar("(SELECT COUNT(*) FROM CxSyncImport WHERE strTableName = N'T13')"));
 
@@ -347,6 +352,7 @@ namespace CxTests
 			Assert.Equal(id, CxCommon.GetDeviceID());
 			Assert.Equal(1, CxCommon.LaunchAppSync("/bin/false", ""));
 			Assert.Equal(0, CxCommon.LaunchAppSync("/bin/sh", "-c true"));
+			Assert.Equal(-1, CxCommon.LaunchAppSync("/no/such/program", ""));
 
 			using (Dialogs dialogs = new Dialogs())
 			{
