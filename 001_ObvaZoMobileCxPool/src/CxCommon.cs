@@ -514,7 +514,7 @@ namespace ObvaZo.Mobile.CxPool
 		{
 			// Style 121 in the CONVERT below expects this ODBC canonical layout with milliseconds.
 			// For example, 5 March 2021 14:07:09.250 becomes '2021-03-05 14:07:09.250'.
-			string dateTimeString= dt.ToString("yyyy-MM-dd HH:mm:ss.fff");
+			string dateTimeString= dt.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
 			// The leading and trailing spaces let the fragment be joined straight into a
 			// statement.
 			return string.Format(" CONVERT(DATETIME, '{0}', 121) ", dateTimeString);

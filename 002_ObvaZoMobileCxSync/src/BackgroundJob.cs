@@ -224,6 +224,7 @@ namespace ObvaZo.Mobile.CxSync
                 if (null != keyToRead)
                 {
                     string[] subKeys = keyToRead.GetSubKeyNames();
+                    keyToRead.Close();
                     foreach (string subKey in subKeys)
                     {
                         string subKeyName = @"HKEY_CURRENT_USER\Software\ObvaZo.Mobile.CxCabInstaller\Installed\" + subKey;
@@ -327,7 +328,9 @@ namespace ObvaZo.Mobile.CxSync
                             rdr.Close();
                         }
 
-                        CxSqlCe.ExecSQL(@"DELETE syncCxAck_t WHERE llFileIndex = -1");
+                        // a stopped loop leaves the rows of the tables it did not reach for the next sync
+                        if (!synchronizeStop)
+                            CxSqlCe.ExecSQL(@"DELETE syncCxAck_t WHERE llFileIndex = -1");
 
                         sql = @"SELECT lCxSyncExportID, strTableName, fAutoCleanup 
 								FROM CxSyncExport";
@@ -729,7 +732,7 @@ namespace ObvaZo.Mobile.CxSync
                                                     case Globals.DataTypeEnum.adDBDate:
                                                     case Globals.DataTypeEnum.adDBTime:
                                                     case Globals.DataTypeEnum.adDBTimeStamp:
-                                                        strValue = ((DateTime)oValue).ToString("yyyy-MM-dd HH:mm:ss.fff");
+                                                        strValue = ((DateTime)oValue).ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
                                                         break;
 
                                                     case Globals.DataTypeEnum.adBinary:
@@ -737,7 +740,7 @@ namespace ObvaZo.Mobile.CxSync
                                                         break;
 
                                                     default:
-                                                        strValue = oValue.ToString();
+                                                        strValue = Convert.ToString(oValue, System.Globalization.CultureInfo.InvariantCulture);
                                                         break;
                                                 }
 
@@ -856,11 +859,10 @@ namespace ObvaZo.Mobile.CxSync
 
                             // provide one acknowledge stb, with llFileIndex = -1 to cause re-build of the CxSyncExport table
                             // at the server side 
-                            CxSqlCe.ExecSQL(string.Format(@"IF NOT EXISTS (SELECT 1 FROM syncCxAck_s ack JOIN CxSyncImport i ON ack.strTableName = i.strTableName AND i.lCxSyncImportID = {0}
-																						WHERE llFileIndex = -1) \
-							                                INSERT INTO syncCxAck_s (guidID, strMandat, strTableName, llFileIndex, dtTimestamp) \
-								                                SELECT newid(), m.strMandat, i.strTableName, -1, getdate() \
-								                                FROM CxSyncMandat m JOIN CxSyncImport i ON m.lCxSyncMandatID = i.lCxSyncMandatID AND i.lCxSyncImportID = {0}",
+                            CxSqlCe.ExecSQL(string.Format(@"INSERT INTO syncCxAck_s (guidID, strMandat, strTableName, llFileIndex, dtTimestamp)
+								                                SELECT newid(), m.strMandat, i.strTableName, -1, getdate()
+								                                FROM CxSyncMandat m JOIN CxSyncImport i ON m.lCxSyncMandatID = i.lCxSyncMandatID AND i.lCxSyncImportID = {0}
+								                                WHERE NOT EXISTS (SELECT 1 FROM syncCxAck_s ack WHERE ack.strTableName = i.strTableName AND ack.llFileIndex = -1)",
                                                     tableID));
                         }
                     }
@@ -1118,9 +1120,8 @@ namespace ObvaZo.Mobile.CxSync
                                 }
 
                                 xmlName = Helper.GetCabDestinationDir() + @"\" + cabFileName;
-                                System.IO.FileStream fs = new System.IO.FileStream(xmlName, System.IO.FileMode.Create, System.IO.FileAccess.Write);
-                                fs.Write(arRawData, 0, arRawData.Length);
-                                fs.Close();
+                                using (System.IO.FileStream fs = new System.IO.FileStream(xmlName, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                                    fs.Write(arRawData, 0, arRawData.Length);
 
                                 CxDataLogger.LogSuccess(new Guid("bfbbe694-2780-4423-ac35-3d6dc2b2c4ec"),
                                     String.Format("Cab File '{0}' downloaded.", xmlName));
@@ -1387,9 +1388,13 @@ namespace ObvaZo.Mobile.CxSync
                 return isValid;
             }
 
-            // image data (hopefully no one will use a text field as adLongVarBinary)
+            // image data is not transferred: the column is written as NULL
+            // (hopefully no one will use a text field as adLongVarBinary)
             if (Globals.DataTypeEnum.adLongVarBinary == fieldType)
+            {
+                strValue = "NULL";
                 return isValid;
+            }
 
             // check if content is empty
             string strText = string.Empty;

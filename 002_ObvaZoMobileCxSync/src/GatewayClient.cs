@@ -75,7 +75,7 @@ namespace ObvaZo.Mobile.CxSync
 						// Only the start of the reply has to match; any text after it carries the
 						// server clock.
 						connected = 0 == srvString.Substring(0, expectedStrBegin.Length).CompareTo(expectedStrBegin);
-						if (connected && srvString.Length > expectedStrBegin.Length)
+						if (connected && srvString.Length > expectedStrBegin.Length + 3)
 						{
 							// Skips the matched prefix plus three separator characters; everything
 							// after that is parsed as the gateway's UTC time, so a format change
@@ -321,14 +321,16 @@ namespace ObvaZo.Mobile.CxSync
 						{
 							const int buffSize = 1000;
 							byte[] bData = new byte[buffSize];
+							// The decoder keeps the bytes of a multi-byte UTF-8 character that
+							// spans two chunks until the rest arrives.
+							Decoder decoder = Encoding.UTF8.GetDecoder();
+							char[] cData = new char[Encoding.UTF8.GetMaxCharCount(buffSize)];
 
 							int len = -1;
 							do
 							{
 								len = stream.Read(bData, 0, bData.Length);
-								// Each 1000-byte chunk is decoded on its own, so a multi-byte
-								// UTF-8 character that spans a chunk boundary would be split.
-								webResponse += Encoding.UTF8.GetString(bData, 0, len);
+								webResponse += new string(cData, 0, decoder.GetChars(bData, 0, len, cData, 0));
 							}
 							while (stream.CanRead && 0 != len);
 

@@ -373,6 +373,7 @@ namespace ObvaZo.Mobile.CxSync
                     else
                     {
                         String[] files = rk.GetValueNames();
+                        rk.Close();
                         if (0 < files.Length )
                         {
                             // The first value name is taken as the executable path. Its assembly

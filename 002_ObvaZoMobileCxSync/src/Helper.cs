@@ -127,10 +127,18 @@ namespace ObvaZo.Mobile.CxSync
 				string[] versions = version.Split( '.' );
 				if ( 4 == versions.Length )
 				{
-					major = Convert.ToInt32( versions[0] );
-					minor = Convert.ToInt32( versions[1] );
-					build = Convert.ToInt32( versions[2] );
-					revision = Convert.ToInt32( versions[3] );
+					try
+					{
+						major = Convert.ToInt32( versions[0] );
+						minor = Convert.ToInt32( versions[1] );
+						build = Convert.ToInt32( versions[2] );
+						revision = Convert.ToInt32( versions[3] );
+					}
+					catch ( Exception )
+					{
+						// a part that is no number makes the name invalid
+						major = 0;
+					}
 				}
 			}
 			// Returns true only with exactly four underscore parts, the expected prefix, non-empty

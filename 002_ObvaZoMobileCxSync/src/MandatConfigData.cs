@@ -8,8 +8,8 @@ namespace ObvaZo.Mobile.CxSync
 {
 	/// <summary>
 	/// Holds the single settings row (id 1) of CxSyncMandat plus the device's own partner id from
-	/// syncCxSyncPartner, and remembers the loaded account, password and target so SaveData can
-	/// tell what changed.
+	/// syncCxSyncPartner, and remembers the account, password and target as loaded or last saved so
+	/// SaveData can tell what changed.
 	/// </summary>
 	public class MandatConfigData
 	{
@@ -60,6 +60,7 @@ namespace ObvaZo.Mobile.CxSync
 		private void Init()
 		{
 			this.mandat = string.Empty;
+			this.alias = string.Empty;
 			this.password = string.Empty;
 			this.myAlias = string.Empty;
 			this.myPartnerID = string.Empty;
@@ -88,7 +89,7 @@ namespace ObvaZo.Mobile.CxSync
 								WHERE lCxSyncMandatID = 1";
 					using ( SqlCeCommand cmd = new SqlCeCommand( sql, conn ) )
 					{
-						SqlCeDataReader reader = cmd.ExecuteReader();
+						using ( SqlCeDataReader reader = cmd.ExecuteReader() )
 						if ( reader.Read() )
 						{
 							this.mandat = (string)reader["strMandat"];
@@ -122,7 +123,7 @@ namespace ObvaZo.Mobile.CxSync
 							WHERE lsyncCxSyncPartnerID = 1";
 					using ( SqlCeCommand cmd = new SqlCeCommand( sql, conn ) )
 					{
-						SqlCeDataReader reader = cmd.ExecuteReader();
+						using ( SqlCeDataReader reader = cmd.ExecuteReader() )
 						if ( reader.Read() )
 						{
 							this.myPartnerID = (string)reader["strCxSyncPartner"];
@@ -166,7 +167,7 @@ namespace ObvaZo.Mobile.CxSync
 					throw new Exception( "UPDATE syncCxSyncPartner... failed, none or to many records affected !" );
 				}
 
-				sql = string.Format( @"UPDATE CxSyncMandat SET strMandat = N'{0}', strPassword = N'{1}', strMyAlias = N'{2}', strMyPartnerID = N'{3}', strToPartnerID = N'{4}', strCxSyncGatewayURL = N'{5}', lCxSyncGatewayPort = {6}, eSyncInterval = {7} 
+				sql = string.Format( @"UPDATE CxSyncMandat SET strMandat = N'{0}', strPassword = N'{1}', strMyAlias = N'{2}', strMyPartnerID = N'{3}', strToPartnerID = N'{4}', strCxSyncGatewayURL = N'{5}', lCxSyncGatewayPort = {6}, eSyncInterval = {7}, strAlias = N'{8}' 
 									WHERE lCxSyncMandatID = 1",
 									CxCommon.PSQL( this.mandat, 254 ),
 									CxCommon.PSQL( pw, 254 ),
@@ -175,7 +176,8 @@ namespace ObvaZo.Mobile.CxSync
 									CxCommon.PSQL( this.toPartnerID, 254 ),
 									CxCommon.PSQL( this.url, 254 ),
 									this.port,
-									this.intervalIndex );
+									this.intervalIndex,
+									CxCommon.PSQL( this.alias, 254 ) );
 				if ( 1 != CxSqlCe.ExecSQL( sql ) )
 				{
 					throw new Exception( "UPDATE CxSyncMandat... failed, none or to many records affected !" );
@@ -196,6 +198,10 @@ namespace ObvaZo.Mobile.CxSync
 				{
 					CxPool.CxSync.ReinitializeImport( "" );
 				}
+				// the saved values are the baseline of the next save
+				this.lastMandat = this.mandat;
+				this.lastToPartnerID = this.toPartnerID;
+				this.lastPassword = this.password;
 
 			}
 			catch ( Exception ex )

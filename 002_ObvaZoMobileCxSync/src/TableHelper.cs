@@ -92,15 +92,16 @@ namespace ObvaZo.Mobile.CxSync
 			try
 			{
 				// DATA_TYPE of PROVIDER_TYPES is an ADO type code, cast straight into
-				// Globals.DataTypeEnum. A column in no index gets a null PRIMARY_KEY from the left
-				// join and so reads as not a key.
+				// Globals.DataTypeEnum. Only the primary key index is joined, so a column in other
+				// indexes gives one row too; a column not in the key gets a null PRIMARY_KEY from
+				// the left join and so reads as not a key.
 				String strSql =
 															"SELECT sysCol.COLUMN_NAME AS strColumnName,\r\n" +
 																		"\t\t\t\t\t\t\t\t\t\t\t\tCAST(sysType.DATA_TYPE AS INT) AS eAdoFieldType,\r\n" +
 																		"\t\t\t\t\t\t\t\t\t\t\t\tCAST(CASE sysIndex.PRIMARY_KEY WHEN 1 THEN 1 ELSE 0 END AS BIT) AS isPKey,\r\n" +
 																		"\t\t\t\t\t\t\t\t\t\t\t\tCAST(CASE sysCol.IS_NULLABLE WHEN N'YES' THEN 1 ELSE 0 END AS BIT) AS isNullable\r\n" +
 																		"\t\t\t\t\t\t\t\t\t\t\tFROM INFORMATION_SCHEMA.COLUMNS AS sysCol INNER JOIN INFORMATION_SCHEMA.PROVIDER_TYPES AS sysType ON (sysCol.DATA_TYPE = sysType.TYPE_NAME)\r\n" +
-																		"\t\t\t\t\t\t\t\t\t\t\t\t\t\tLEFT JOIN INFORMATION_SCHEMA.INDEXES AS sysIndex ON ((sysCol.TABLE_NAME = sysIndex.TABLE_NAME) AND (sysCol.COLUMN_NAME = sysIndex.COLUMN_NAME)) \r\n" +
+																		"\t\t\t\t\t\t\t\t\t\t\t\t\t\tLEFT JOIN INFORMATION_SCHEMA.INDEXES AS sysIndex ON ((sysCol.TABLE_NAME = sysIndex.TABLE_NAME) AND (sysCol.COLUMN_NAME = sysIndex.COLUMN_NAME) AND (sysIndex.PRIMARY_KEY = 1)) \r\n" +
 																		"\t\t\t\t\t\t\t\t\t\t\tWHERE (sysCol.TABLE_NAME = @tableName)\r\n" +
 																		"\t\t\t\t\t\t\t\t\t\t\tORDER BY sysCol.ORDINAL_POSITION ASC";
 				using (SqlCeConnection myConn = ObvaZo.Mobile.CxPool.CxSqlCe.GetOpenSqlCeConnection())
@@ -111,7 +112,7 @@ namespace ObvaZo.Mobile.CxSync
 
                         this.dictColumn = new System.Collections.Generic.Dictionary<String, SColumnInfo>();
 
-                        SqlCeDataReader r = cmd.ExecuteReader();
+                        using (SqlCeDataReader r = cmd.ExecuteReader())
                         while (r.Read())
 						{
                             SColumnInfo structItem;
@@ -130,7 +131,6 @@ namespace ObvaZo.Mobile.CxSync
                             // column.
                             this.dictColumn.Add(strColumnName, structItem);
 						}
-						r.Close();
 					}
 				}
 			}
@@ -206,9 +206,9 @@ namespace ObvaZo.Mobile.CxSync
 			Int64 lLastCommitedBSN;
 			GetTrackingInfo(out eTrackingOptions, out lLastCommitedBSN);
 
-			// A row counts as an insert when it was inserted in or after its last change
-			// transaction, so a row inserted and later updated goes as 'U'.
-			StringBuilder sb = new StringBuilder("SELECT __sysChangeTxBsn AS __sysActSyncVersion, CASE WHEN (__sysInsertTxBsn >= __sysChangeTxBsn) THEN 'I' ELSE 'U' END AS __sysSyncOp, ");
+			// A row counts as an insert when it was inserted after the last synced version, so a
+			// row inserted and updated again since then still goes as 'I': the partner lacks it.
+			StringBuilder sb = new StringBuilder(String.Format("SELECT __sysChangeTxBsn AS __sysActSyncVersion, CASE WHEN (__sysInsertTxBsn > {0}) THEN 'I' ELSE 'U' END AS __sysSyncOp, ", lastSyncedBsn));
 
             foreach (System.Collections.Generic.KeyValuePair<String, SColumnInfo> item in this.dictColumn)
 			{

@@ -150,7 +150,8 @@ namespace System.Data.SqlServerCe
 				+ "CASE WHEN c.\"notnull\" OR c.pk > 0 THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, c.cid + 1 AS ORDINAL_POSITION "
 				+ "FROM main.sqlite_master m JOIN pragma_table_info(m.name) c WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite\\_%' ESCAPE '\\' AND m.name NOT LIKE '\\_\\_sys%' ESCAPE '\\'");
 			Execute("CREATE TEMP VIEW IF NOT EXISTS cx_is_INDEXES AS SELECT m.name COLLATE NOCASE AS TABLE_NAME, c.name COLLATE NOCASE AS COLUMN_NAME, 1 AS PRIMARY_KEY "
-				+ "FROM main.sqlite_master m JOIN pragma_table_info(m.name) c WHERE m.type = 'table' AND c.pk > 0");
+				+ "FROM main.sqlite_master m JOIN pragma_table_info(m.name) c WHERE m.type = 'table' AND c.pk > 0 UNION ALL "
+				+ "SELECT m.name, c.name, 0 FROM main.sqlite_master m JOIN pragma_index_list(m.name) l JOIN pragma_index_info(l.name) c WHERE m.type = 'table' AND l.origin <> 'pk'");
 			Execute("CREATE TEMP VIEW IF NOT EXISTS cx_is_PROVIDER_TYPES(TYPE_NAME, DATA_TYPE) AS VALUES "
 				+ "('smallint', 2), ('int', 3), ('real', 4), ('float', 5), ('money', 6), ('bit', 11), ('tinyint', 17), ('bigint', 20), "
 				+ "('uniqueidentifier', 72), ('varbinary', 128), ('binary', 128), ('image', 128), ('rowversion', 128), "

@@ -226,6 +226,7 @@ namespace CxTests
 		public void TableHelper_ReadsTheLayoutAndPicksDeltaOrFullFile()
 		{
 			CxSqlCe.ExecSQL("CREATE TABLE T6 (lID int NOT NULL PRIMARY KEY, strName nvarchar(20), strCxSyncPartner nvarchar(20), dtAt datetime, fOK bit)");
+			CxSqlCe.ExecSQL("CREATE INDEX IX_T6_Name ON T6 (strName, lID)");
 			ObvaZo.Mobile.CxPool.CxSync.AddExportTable("T6", "1.0", TrackingOptions.All, 1, false);
 			TableHelper helper = new TableHelper("T6");
 			TableHelper.SColumnInfo id = helper.GetColumnInfo("lID");
@@ -234,6 +235,7 @@ namespace CxTests
 			Assert.False(id.isNullable);
 			Assert.Equal(Globals.DataTypeEnum.adWChar, helper.GetColumnInfo("strName").eAdoFieldType);
 			Assert.True(helper.GetColumnInfo("strName").isNullable);
+			Assert.False(helper.GetColumnInfo("strName").isPkey);
 			Assert.Equal(Globals.DataTypeEnum.adDBTimeStamp, helper.GetColumnInfo("dtAt").eAdoFieldType);
 			Assert.Equal(Globals.DataTypeEnum.adBoolean, helper.GetColumnInfo("fOK").eAdoFieldType);
 			Assert.Equal(Globals.DataTypeEnum.adEmpty, helper.GetColumnInfo("__sysChangeTxBsn").eAdoFieldType);

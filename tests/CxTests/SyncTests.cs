@@ -118,7 +118,9 @@ namespace CxTests
 
 			a = Partner("A1", "B1", "pw");
 			CxSqlCe.ExecSQL("UPDATE Orders SET strName = N'uno' WHERE lID = 1");
-			CxSqlCe.ExecSQL("INSERT Orders (lID, strName) VALUES (3, N'three')");
+			// a row inserted and updated again before the next sync
+			CxSqlCe.ExecSQL("INSERT Orders (lID, strName) VALUES (3, N'tres')");
+			CxSqlCe.ExecSQL("UPDATE Orders SET strName = N'three' WHERE lID = 3");
 			Sync(a);
 			Assert.Equal(2L, Env.Scalar("(SELECT llFileIndex FROM CxSyncExport WHERE strTableName = N'Orders')"));
 			Stop(a);
@@ -128,6 +130,65 @@ namespace CxTests
 			Assert.Equal("uno,two,three", Env.Scalar("(SELECT group_concat(strName) FROM Orders)"));
 			Assert.Equal(2L, Env.Scalar("(SELECT llFileIndex FROM CxSyncImport WHERE strTableName = N'Orders')"));
 			Stop(b);
+		}
+
+		[Fact]
+		public void Import_TakesAnImageColumnAndAsksForANewFullFileAfterAGap()
+		{
+			MainForm a = Partner("A5", "B5", "pw", Orders);
+			CxSqlCe.ExecSQL("INSERT Orders (lID, strName) VALUES (1, N'one')");
+			ObvaZo.Mobile.CxPool.CxSync.AddExportTable("Orders", "1.0", System.Data.SqlServerCe.TrackingOptions.All, 1, false);
+			Sync(a);
+			// file 2 never reaches the gateway, the next delta is file 3
+			CxSqlCe.ExecSQL("UPDATE CxSyncExport SET llFileIndex = 2 WHERE strTableName = N'Orders'");
+			CxSqlCe.ExecSQL("UPDATE Orders SET strName = N'uno' WHERE lID = 1");
+			Sync(a);
+			// a full file as the partner's server writes it, with an image column (adLongVarBinary)
+			string xml = Path.Combine(Env.Home, "Pictures.xml");
+			File.WriteAllText(xml, "<?xml version=\"1.0\" encoding=\"utf-8\"?><CxSyncTable><Table Type=\"1\" Version=\"1.0\" NeedAck=\"0\">Pictures"
+				+ "<Row CxSyncOp=\"I\"><Field Name=\"lID\" ADOType=\"3\" IsPKey=\"1\">1</Field><Field Name=\"imgPhoto\" ADOType=\"205\">AQID</Field>"
+				+ "<Field Name=\"strName\" ADOType=\"202\">Bild</Field></Row></Table></CxSyncTable>");
+			Assert.True(new GatewayClient(a.backgroundJob.mandatConfigData).PutData(xml, "Pictures", 1, Globals.ESyncType.FullFile_Mandatory));
+			Stop(a);
+
+			MainForm b = Partner("B5", "A5", "pw", Orders);
+			CxSqlCe.ExecSQL("CREATE TABLE Pictures (lID int NOT NULL PRIMARY KEY, imgPhoto image, strName nvarchar(50))");
+			ObvaZo.Mobile.CxPool.CxSync.AddImportTable("Orders", "1.0", 1);
+			ObvaZo.Mobile.CxPool.CxSync.AddImportTable("Pictures", "1.0", 2);
+			Sync(b);
+			Assert.Equal("Bild", Env.Scalar("(SELECT strName FROM Pictures WHERE imgPhoto IS NULL)"));
+			// the full file came again for the missing delta: the acknowledgement asks the partner for a new one
+			Assert.Equal("one", Env.Scalar("(SELECT strName FROM Orders)"));
+			Assert.Equal(1, Env.Scalar("(SELECT COUNT(*) FROM syncCxAck_s WHERE strTableName = N'Orders' AND llFileIndex = -1)"));
+			Stop(b);
+		}
+
+		[Fact]
+		public void CheckData_KeepsACharacterThatSpansTwoReadsOfTheReply()
+		{
+			Env.UseDatabase("SyncA6");
+			MandatConfigData data = new MandatConfigData();
+			data.Password = "pw";
+			data.MyPartnerID = "A6";
+			data.ToPartnerID = "B6";
+			data.Url = "127.0.0.1";
+			data.Port = gateway.Port;
+			string xml = Path.Combine(Env.Home, "Returns.xml");
+			File.WriteAllText(xml, "<CxSyncTable/>");
+			// the reply is read 1000 bytes at a time: the table name grows until its "ü" takes bytes 1000 and 1001
+			string table = "Rückgaben";
+			for (int at = 0; at != 999; )
+			{
+				table = new string('x', table.Length - 9 + 999 - at) + "Rückgaben";
+				data.Mandat = "M6-" + table.Length;
+				Assert.True(new GatewayClient(data).PutData(xml, table, 1, Globals.ESyncType.FullFile_Mandatory));
+				byte[] reply = new System.Net.WebClient().DownloadData(string.Format("http://127.0.0.1:{0}/cxsyncapi/checkdata/{1}/B6", gateway.Port, data.Mandat));
+				at = Array.IndexOf(reply, (byte)0xC3);
+			}
+			data.MyPartnerID = "B6";
+			string list;
+			Assert.True(new GatewayClient(data).CheckData(out list));
+			Assert.Contains(table, list);
 		}
 
 		[Fact]
