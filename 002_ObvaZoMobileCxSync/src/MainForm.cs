@@ -180,7 +180,7 @@ namespace ObvaZo.Mobile.CxSync
       data.Port = CxCommon.ToInt(this.textPort.Text, Globals.CXSYNCGATEWAY_DEFAULT_PORT);
       data.IntervalIndex = this.comboInterval.SelectedIndex;
       data.SaveData();
-      // reload, so that the next save compares against what is stored now
+      // reload, so that the window shows what is stored now (an empty partner id reads as the device id)
       data.LoadData();
       ShowSettings();
     }
