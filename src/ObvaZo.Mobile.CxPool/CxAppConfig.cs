@@ -257,32 +257,32 @@ namespace ObvaZo.Mobile.CxPool
 				if (CxSqlCe.CheckIfTableExists("CxSystem"))
 				{
 					Assembly assembly = Assembly.GetExecutingAssembly();
-					string strSection;
-					if (CxSqlCe.GetDBVersion(assembly.GetName().Name, out strSection))
+					string strDBVersion;
+					if (CxSqlCe.GetDBVersion(assembly.GetName().Name, out strDBVersion))
 					{
 						//  database is NOT up to date 
-						if (strSection != SOLL_DBVERSION)
+						if (strDBVersion != SOLL_DBVERSION)
 						{
 							// v32
-							if (strSection == "2.09.00.00")
+							if (strDBVersion == "2.09.00.00")
 							{
 								CxSqlCe.ExecResourceScript("ObvaZo.Mobile.CxPool.SQL.Alter_2.09.01.00.sql");
-								strSection = "2.09.01.00";
+								strDBVersion = "2.09.01.00";
 							}
 
-							if (strSection == "2.09.01.00")
+							if (strDBVersion == "2.09.01.00")
 							{
 								// last before Jan. 2015
 								// later V40 DB should have "2.09.01.00" as last!
 								CxSqlCe.ExecResourceScript("ObvaZo.Mobile.CxPool.SQL.Alter_2.09.02.00.sql");
-								strSection = "2.09.02.00";
+								strDBVersion = "2.09.02.00";
 							}
 
-							if (strSection == "2.09.02.00")
+							if (strDBVersion == "2.09.02.00")
 							{
 								// 2015-08-20: Upgrade syncCxGoodsData-Table
 								CxSqlCe.ExecResourceScript("ObvaZo.Mobile.CxPool.SQL.Alter_2.09.03.00.sql");
-								strSection = "2.09.03.00";
+								strDBVersion = "2.09.03.00";
 							}
 						}
 					}

@@ -178,23 +178,23 @@ namespace ObvaZo.Mobile.CxPool
 				}
 
 				string[] strCols = colOrder.Split(';');
-				int[] colics = lv.GetColumnOrder();
+				int[] columnOrder = lv.GetColumnOrder();
 
 				// A saved layout is applied only when its column count matches the current list.
 				// If the columns have changed, the saved values are ignored.
-				if (strCols.Length == colics.Length)
+				if (strCols.Length == columnOrder.Length)
 				{
-					for (int i = 0; i < colics.Length; i++)
+					for (int i = 0; i < columnOrder.Length; i++)
 					{
 						// A non-numeric stored entry throws here and ends up in HandleError.
 						// Widths already applied stay in place.
-						colics[i] = int.Parse(strCols[i]);
+						columnOrder[i] = int.Parse(strCols[i]);
 						object objColWidth = Registry.GetValue(ParentKey, String.Format("Col{0}", i.ToString()), null);
 						// A missing or unreadable width falls back to 60.
 						int iColWidth = CxCommon.ToInt(objColWidth, 60);
 						lv.Columns[i].Width = iColWidth;
 					}
-					lv.SetColumnOrder(colics);
+					lv.SetColumnOrder(columnOrder);
 				}
 
 			}

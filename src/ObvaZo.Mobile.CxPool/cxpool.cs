@@ -90,24 +90,24 @@ namespace ObvaZo.Mobile.CxPool
 						{
 							string userID = (string)reader["strUserID"];
 							string userNameHint = (string)reader["strNameHint"];
-							string userIDOne = (string)reader["strUserID2"];
-							string userID2 = string.Empty;
+							string userID2 = (string)reader["strUserID2"];
+							string hashUserID = string.Empty;
 							string userPassword = string.Empty;
 
 							// we found the user, extract it's password
 							if (inputUser.Equals(userID, StringComparison.InvariantCultureIgnoreCase) || inputUser.Equals(userNameHint, StringComparison.InvariantCultureIgnoreCase)) // userID and NameHint have the samle salt and passwords
 							{
-								userID2 = (string)reader["strUserID"];
+								hashUserID = (string)reader["strUserID"];
 								userPassword = (string)reader["strPassword"];
 							}
-							else if (inputUser.Equals(userIDOne, StringComparison.InvariantCultureIgnoreCase))
+							else if (inputUser.Equals(userID2, StringComparison.InvariantCultureIgnoreCase))
 							{
-								userID2 = (string)reader["strUserID2"];
+								hashUserID = (string)reader["strUserID2"];
 								userPassword = (string)reader["strPassword2"];
 							}
 
 							// now check if the database password is the same as our password
-							if (CheckPassword(textPassword.Text, userPassword, userID2))
+							if (CheckPassword(textPassword.Text, userPassword, hashUserID))
 							{
                                 this.userID = userID;
 
@@ -574,8 +574,8 @@ namespace ObvaZo.Mobile.CxPool
 		private static string GetStartMenuFolder()
 		{
 
-			System.Text.StringBuilder sEmpty = new System.Text.StringBuilder(255);
-			SHGetSpecialFolderPath(IntPtr.Zero, sEmpty, (int) 0x0b, 0);
+			System.Text.StringBuilder startMenu = new System.Text.StringBuilder(255);
+			SHGetSpecialFolderPath(IntPtr.Zero, startMenu, (int)CxAppConfig.CSIDL_SpecialFolder.CSIDL_STARTMENU, 0);
 
 			// In CE Set 24.8.203 is was discovered that the startmenu directory 
 			// has been changed from '\Windows\Startup' to '\Windows\Startup\Programs'.
@@ -592,7 +592,7 @@ namespace ObvaZo.Mobile.CxPool
 
 			// Get the list of directories under the 'Startup' folder
 
-			string[] dirSubs = Directory.GetDirectories(sEmpty.ToString(),"*");
+			string[] dirSubs = Directory.GetDirectories(startMenu.ToString(),"*");
 			foreach(string dirSub in dirSubs)
 			{
 				string[] fileSubs = Directory.GetFiles(dirSub,"*");
@@ -612,7 +612,7 @@ namespace ObvaZo.Mobile.CxPool
 				if(!bAppend)
 				{
 					// and force break from complete foreach loop
-					sEmpty.Append(dirSub.Replace(sEmpty.ToString(),""));
+					startMenu.Append(dirSub.Replace(startMenu.ToString(),""));
 					break;
 				}
 			}
@@ -620,9 +620,9 @@ namespace ObvaZo.Mobile.CxPool
 			// cxsync has not been installed, therefore 
 			// let it determine and append the standard folder path
 			if(bAppend)		
-				sEmpty.Append("\\Programs\\");		
+				startMenu.Append("\\Programs\\");		
 
-			return sEmpty.ToString();
+			return startMenu.ToString();
 		}
 
 		private static void MoveFile(string source, string dest)
