@@ -495,32 +495,32 @@ namespace ObvaZo.Mobile.CxSync
                     return;
 
                 {
-                    string fullSql = string.Empty;
+                    string exportSql = string.Empty;
 
                     {
-                        string deltaSql = string.Empty;
+                        string deleteSql = string.Empty;
 
                         // In case of Globals.ESyncType.FullFile_Optional and there are changes
                         // to synchronize (changeCount > 0), first do a delta sync
                         if (Globals.ESyncType.FullFile_Optional == syncType && changeCount > 0)
                         {
-                            tableHelper.BuildDeltaQuery(this.mandatConfigData.MyPartnerID, fromSyncVersion, out fullSql, out deltaSql);
-                            ExportXML(tableID, tableHelper, fullSql, Globals.ESyncType.DeltaFile, tableVersion, changeCount, ref fileIndex);
+                            tableHelper.BuildDeltaQuery(this.mandatConfigData.MyPartnerID, fromSyncVersion, out exportSql, out deleteSql);
+                            ExportXML(tableID, tableHelper, exportSql, Globals.ESyncType.DeltaFile, tableVersion, changeCount, ref fileIndex);
                         }
 
-                        fullSql = string.Empty;
-                        deltaSql = string.Empty;
+                        exportSql = string.Empty;
+                        deleteSql = string.Empty;
                         if (Globals.ESyncType.FullFile_Mandatory == syncType || Globals.ESyncType.FullFile_Optional == syncType)
                         {
-                            fullSql = tableHelper.BuildFullQuery(this.mandatConfigData.MyPartnerID);
+                            exportSql = tableHelper.BuildFullQuery(this.mandatConfigData.MyPartnerID);
                         }
                         else if (Globals.ESyncType.DeltaFile == syncType)
                         {
-                            tableHelper.BuildDeltaQuery(this.mandatConfigData.MyPartnerID, fromSyncVersion, out fullSql, out deltaSql);
+                            tableHelper.BuildDeltaQuery(this.mandatConfigData.MyPartnerID, fromSyncVersion, out exportSql, out deleteSql);
                         }
 
                         // Build XML export
-                        ExportXML(tableID, tableHelper, fullSql, syncType, tableVersion, changeCount, ref fileIndex);
+                        ExportXML(tableID, tableHelper, exportSql, syncType, tableVersion, changeCount, ref fileIndex);
                     }
                 }
             }
@@ -1267,25 +1267,25 @@ namespace ObvaZo.Mobile.CxSync
             }
 
             // remove trailing ","
-            string query01 = names.ToString();
-            query01 = query01.Trim();
-            query01 = query01.TrimEnd(',');
-            isValid = isValid && !string.IsNullOrEmpty(query01);
+            string columnList = names.ToString();
+            columnList = columnList.Trim();
+            columnList = columnList.TrimEnd(',');
+            isValid = isValid && !string.IsNullOrEmpty(columnList);
 
-            string query02 = values.ToString();
-            query02 = query02.Trim();
-            query02 = query02.TrimEnd(',');
-            isValid = isValid && !string.IsNullOrEmpty(query02);
+            string valueList = values.ToString();
+            valueList = valueList.Trim();
+            valueList = valueList.TrimEnd(',');
+            isValid = isValid && !string.IsNullOrEmpty(valueList);
 
             if (isValid)
-                sql = String.Format("INSERT INTO [{0}]({1}) VALUES({2})", tableName, query01, query02);
+                sql = String.Format("INSERT INTO [{0}]({1}) VALUES({2})", tableName, columnList, valueList);
         }
 
         private void CreateUpdateQuery(string tableName, System.Xml.XmlReader xmlRow, out string sql)
         {
             sql = string.Empty;
-            System.Text.StringBuilder builder01 = new System.Text.StringBuilder();
-            System.Text.StringBuilder builder02 = new System.Text.StringBuilder();
+            System.Text.StringBuilder setBuilder = new System.Text.StringBuilder();
+            System.Text.StringBuilder whereBuilder = new System.Text.StringBuilder();
             bool isValid = true;
 
             bool NextNode = xmlRow.ReadToDescendant("Field");
@@ -1303,16 +1303,16 @@ namespace ObvaZo.Mobile.CxSync
 
                 if (IsPKey)
                 {
-                    if (0 != builder02.Length)
+                    if (0 != whereBuilder.Length)
                     {
-                        builder02.Append(" AND ");
+                        whereBuilder.Append(" AND ");
                     }
-                    builder02.Append(s);
+                    whereBuilder.Append(s);
                 }
                 else
                 {
-                    builder01.Append(s);
-                    builder01.Append(",");
+                    setBuilder.Append(s);
+                    setBuilder.Append(",");
                 }
 
                 if (System.Xml.XmlNodeType.EndElement == xmlRow.NodeType || System.Xml.XmlNodeType.Element == xmlRow.NodeType)
@@ -1320,17 +1320,17 @@ namespace ObvaZo.Mobile.CxSync
             }
 
             // remove trailing ","
-            string query01 = builder01.ToString();
-            query01 = query01.Trim();
-            query01 = query01.TrimEnd(',');
-            isValid = isValid && !string.IsNullOrEmpty(query01);
+            string setList = setBuilder.ToString();
+            setList = setList.Trim();
+            setList = setList.TrimEnd(',');
+            isValid = isValid && !string.IsNullOrEmpty(setList);
 
-            string query02 = builder02.ToString();
-            query02 = query02.Trim();
-            isValid = isValid && !string.IsNullOrEmpty(query02);
+            string whereList = whereBuilder.ToString();
+            whereList = whereList.Trim();
+            isValid = isValid && !string.IsNullOrEmpty(whereList);
 
             if (isValid)
-                sql = String.Format("UPDATE [{0}] SET {1} WHERE ({2})", tableName, query01, query02);
+                sql = String.Format("UPDATE [{0}] SET {1} WHERE ({2})", tableName, setList, whereList);
         }
 
         private void CreateDeleteQuery(string tableName, System.Xml.XmlReader xmlRow, out string sql)

@@ -171,13 +171,13 @@ namespace ObvaZo.Mobile.CxSync
 				using (FileStream fStream = File.OpenRead(zipFile))
 				{
 					int iLen = (int)fStream.Length;
-					byte[] scrBinData = new Byte[iLen];
+					byte[] zipData = new Byte[iLen];
 					// A single Read call is assumed to fill the whole buffer with the zip
 					// contents.
-					fStream.Read(scrBinData, 0, iLen);
+					fStream.Read(zipData, 0, iLen);
 					fStream.Close();
 
-					goodData = this.MakePutWebRequest(reqUrlStr, scrBinData, iLen);
+					goodData = this.MakePutWebRequest(reqUrlStr, zipData, iLen);
 				}
 			}
 			catch (Exception e)
