@@ -262,13 +262,10 @@ namespace ObvaZo.Mobile.CxPool
 		/// <param name="hint">Something about the error-situation.</param>
 		public static void HandleError(string caller, string hint)
 		{
-			// The string is passed as an object so that HandleError prints its text, not the type
-			// name System.String.
-			object tmpCaller = caller;
 			// This placeholder message marks a hint-only report. HandleError then leaves out the
 			// exception type section.
 			System.Exception ex = new System.Exception(ONLY_ERROR_MESSAGE);
-			HandleError(tmpCaller, ex, hint, false);
+			HandleError(caller, ex, hint, false);
 		}
 		/// <summary>
 		/// Handles the Exception. 
@@ -361,7 +358,7 @@ namespace ObvaZo.Mobile.CxPool
 				Type type = tmpEx.GetType();
 				sb.Append("\r\n\r\nEXCEPTION-TYP");
 				sb.Append(":\r\n");
-				sb.Append(type.FullName.ToString());
+				sb.Append(type.FullName);
 			}
 			// add caller information
 			sb.Append("\r\n\r\nCALLER");
@@ -377,7 +374,7 @@ namespace ObvaZo.Mobile.CxPool
 				}
 				else
 				{
-					sb.Append(type.FullName.ToString());
+					sb.Append(type.FullName);
 				}
 				sb.Append(":\r\n");
 			}

@@ -24,7 +24,7 @@ namespace ObvaZo.Mobile.CxPool
             // values.
             String str = String.Format(@"INSERT INTO syncCxDataLogger (guidID, lType, strMessage, dtTimestamp)
 								VALUES('{0}',  {1},   N'{2}',     getdate())", 
-                            id.ToString(), (int)type, CxCommon.PSQL(msg, 4000));
+                            id, (int)type, CxCommon.PSQL(msg, 4000));
             CxSqlCe.ExecSQL(str);
         }
 

@@ -151,7 +151,7 @@ namespace ObvaZo.Mobile.CxPool
 				{
 					// Widths are stored per column index as Col0, Col1 and so on, not per display
 					// position.
-					Registry.SetValue(ParentKey, string.Format("Col{0}", i.ToString()), lv.Columns[i].Width);
+					Registry.SetValue(ParentKey, string.Format("Col{0}", i), lv.Columns[i].Width);
 				}
 			}
 			catch (System.Exception ex)
@@ -189,7 +189,7 @@ namespace ObvaZo.Mobile.CxPool
 						// A non-numeric stored entry throws here and ends up in HandleError.
 						// Widths already applied stay in place.
 						columnOrder[i] = int.Parse(strCols[i]);
-						object objColWidth = Registry.GetValue(ParentKey, String.Format("Col{0}", i.ToString()), null);
+						object objColWidth = Registry.GetValue(ParentKey, String.Format("Col{0}", i), null);
 						// A missing or unreadable width falls back to 60.
 						int iColWidth = CxCommon.ToInt(objColWidth, 60);
 						lv.Columns[i].Width = iColWidth;

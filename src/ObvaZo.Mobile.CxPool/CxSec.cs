@@ -56,7 +56,7 @@ namespace ObvaZo.Mobile.CxPool
 				// Runs once, on first use of CxSec; CxAppConfig.Init must already have loaded the
 				// settings, otherwise GetSetting has no collection to read and the error handler
 				// keeps the default of 60 minutes.
-				retentionTime = Convert.ToDouble(CxAppConfig.GetSettingAsInt(SEC_LOGIN_RETENTION_TIME, (int)retentionTime));
+				retentionTime = CxAppConfig.GetSettingAsInt(SEC_LOGIN_RETENTION_TIME, (int)retentionTime);
 			}
 			catch (Exception ex)
 			{

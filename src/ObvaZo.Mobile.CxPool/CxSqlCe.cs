@@ -425,12 +425,12 @@ namespace ObvaZo.Mobile.CxPool
                         engine.Repair(null, RepairOption.RecoverCorruptedRows);
                         if (!engine.Verify(opt))
                         {
-                            CxDataLogger.LogError(new Guid("30a1ba21-6d84-481b-a5d3-6f540d228f62"), string.Format("CxSqlCe.VerifyAndRepair()DB kann nicht repariert werden!"));
+                            CxDataLogger.LogError(new Guid("30a1ba21-6d84-481b-a5d3-6f540d228f62"), "CxSqlCe.VerifyAndRepair()DB kann nicht repariert werden!");
                             CxCommon.ShowError(ObvaZo.Mobile.CxPool.Properties.Resources.DBRepairFailed);
                         }
                         else
                         {
-                            CxDataLogger.LogWarning(new Guid("673807e3-686b-44db-b8b8-3caa59249c02"), string.Format("CxSqlCe.VerifyAndRepair() DB wurde erfolgreich rapariert."));
+                            CxDataLogger.LogWarning(new Guid("673807e3-686b-44db-b8b8-3caa59249c02"), "CxSqlCe.VerifyAndRepair() DB wurde erfolgreich rapariert.");
                         }
                     }
                 }
@@ -502,7 +502,7 @@ namespace ObvaZo.Mobile.CxPool
             // always called on real data.
             if (CxSqlCe.DBLookup("strVersion", "CxSystem", where, out objValue))
             {
-                version = objValue.ToString(); ;
+                version = objValue.ToString();
                 return true;
             }
             return false;
@@ -521,7 +521,7 @@ namespace ObvaZo.Mobile.CxPool
             object objValue = null;
             if (CxSqlCe.DBLookup("strDBVersion", "CxSystem", where, out objValue))
             {
-                DBVersion = objValue.ToString(); ;
+                DBVersion = objValue.ToString();
                 return true;
             }
             return false;
