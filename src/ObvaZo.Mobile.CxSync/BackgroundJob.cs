@@ -1521,7 +1521,7 @@ namespace ObvaZo.Mobile.CxSync
 
         private int GetProgressMaximum()
         {
-            int maximum = +4; // cab files, cleanup (twice) and finished
+            int maximum = 4; // cab files, cleanup (twice) and finished
             object o;
 
             CxSqlCe.DBLookup("count(*)", "CxSyncExport", "", out o);

@@ -315,7 +315,7 @@ namespace ObvaZo.Mobile.CxSync
 
 				using (HttpWebResponse wResponse = (HttpWebResponse)wRequest.GetResponse())
 				{
-					if (200 == (int)wResponse.StatusCode)
+					if (HttpStatusCode.OK == wResponse.StatusCode)
 					{
 						using (Stream stream = wResponse.GetResponseStream())
 						{
@@ -377,7 +377,7 @@ namespace ObvaZo.Mobile.CxSync
 
 				using (HttpWebResponse wResponse = (HttpWebResponse)wRequest.GetResponse())
 				{
-					ret = 200 == (int)wResponse.StatusCode;
+					ret = HttpStatusCode.OK == wResponse.StatusCode;
 					wResponse.Close();
 				}
 

@@ -67,7 +67,7 @@ namespace ObvaZo.Mobile.CxSync
 			this.toPartnerID = string.Empty;
 			this.url = string.Empty;
 			// Default gateway port used when no settings row is found.
-			this.port = 9443;
+			this.port = Globals.CXSYNCGATEWAY_DEFAULT_PORT;
 			this.lastMandat = this.mandat;
 			this.lastToPartnerID = this.toPartnerID;
 			this.lastPassword = this.password;
